@@ -1,5 +1,4 @@
 using FreeDraw;
-using Ookii.Dialogs;
 using SFB;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

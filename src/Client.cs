@@ -72,9 +72,9 @@ public class Client {
     }
 
     public void StartClient() {
-        // Connection here is HARD-CODED
+        // The server address comes from SERVER_IP
         try {
-            IPAddress ipAddress = IPAddress.Parse("203.0.113.10");
+            IPAddress ipAddress = IPAddress.Parse(Environment.GetEnvironmentVariable("SERVER_IP") ?? "203.0.113.10");
             IPEndPoint remoteEP = new IPEndPoint(ipAddress,port);
 
             client = new Socket(ipAddress.AddressFamily,SocketType.Stream, ProtocolType.Tcp);
@@ -372,7 +372,7 @@ public class Client {
         this.reconnecting = true;
         this.back = true;
 
-        IPAddress ipAddress = IPAddress.Parse("203.0.113.10");
+        IPAddress ipAddress = IPAddress.Parse(Environment.GetEnvironmentVariable("SERVER_IP") ?? "203.0.113.10");
         IPEndPoint remoteEP = new IPEndPoint(ipAddress,port);
 
         tmp = new Socket(ipAddress.AddressFamily,SocketType.Stream, ProtocolType.Tcp);
@@ -440,7 +440,7 @@ public class Client {
         // len of packet = opCode+len+msgLen+msg+prefab -> opCode + len(packet) + packet
         WriteOpCode(packet, (int)OpCodeSend.DATA);
 
-        writeInt(packet,name.Length+4, 1);
+        writeInt(packet,4+name.Length+4, 1);
 
         // msg is formed with string -> byte[]
         writeString(packet,name, 1+4);
