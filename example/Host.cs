@@ -98,6 +98,7 @@ public class Host
         new GameObject("MainSceneLoaded").AddComponent<MainSceneLoaded>().FloatingText = floating;
         new GameObject("GameManagerLoader").AddComponent<GameManagerLoader>().gameManager = GameManagerObject(GameObject.Prefab("GameManager"));
         new GameObject("ChangeAula").AddComponent<ChangeAula>();
+        Button("quit", Application.Quit);
     }
 
     static void Aula()

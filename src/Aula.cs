@@ -303,7 +303,7 @@ public class Aula : MonoBehaviour
                 ImageConversion.LoadImage(tex, bytes);
                 //resize
                 if (tex.height > tex.width)
-                    tex = Resize(tex, 560, 560 * tex.width / tex.height);
+                    tex = Resize(tex, 560 * tex.width / tex.height, 560);
                 else
                 if (tex.height < tex.width)
                     tex = Resize(tex, 560, 560 * tex.height / tex.width);
@@ -476,7 +476,7 @@ public class Aula : MonoBehaviour
     void reproduceVoice()
     {
         float[] samples;
-        while(audioList.TryDequeue(out samples))
+        if(audioList.TryDequeue(out samples))
         {
             if(samples == null)
             {

@@ -345,7 +345,7 @@ public class Client {
             GameManager.instance.tasksList.Enqueue(() => Aula.instance.addVoice(sample));
             break;
         case OpCodeReceive.ENDVOICE:
-            Aula.instance.audioList.Enqueue(null);
+            GameManager.instance.tasksList.Enqueue(() => Aula.instance.audioList.Enqueue(null));
             break;
         }
         if (!reconnecting) Receive();

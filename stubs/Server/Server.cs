@@ -49,7 +49,6 @@ public class Server {
 
     static void Listen(Room room) {
         TcpListener listener = new TcpListener(IPAddress.Loopback, room.port);
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
         Console.WriteLine(room.name + " server on port " + room.port);
         new Thread(() => {
