@@ -28,7 +28,7 @@ public class Host
         GameObject o = new GameObject(name);
         o.transform.parent = parent;
         o.transform.localPosition = position;
-        o.activeSelf = active;
+        o.SetActive(active);
         return o;
     }
 

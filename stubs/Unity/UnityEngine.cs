@@ -193,8 +193,10 @@ namespace UnityEngine
     {
         public static List<GameObject> objects = new List<GameObject>();
         public static Dictionary<string, Action> scenes = new Dictionary<string, Action>();
-        public static string scene, pending;
-        public static bool building, quit;
+        public static string scene;
+        public static bool quit;
+        internal static string pending;
+        internal static bool building;
         internal static List<Tuple<GameObject, float>> doomed = new List<Tuple<GameObject, float>>();
 
         static bool Under(GameObject o, Func<GameObject, bool> test)
