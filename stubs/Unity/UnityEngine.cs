@@ -178,7 +178,7 @@ namespace UnityEngine
     {
         public static Camera main
         {
-            get { return Engine.objects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<Camera>()).FirstOrDefault(c => c != null); }
+            get { return Engine.Active<Camera>().FirstOrDefault(); }
         }
 
         // The camera looks straight down: screen point (x, y) is ground point (x, z).
@@ -204,9 +204,15 @@ namespace UnityEngine
             return test(o) || (o.transform.parent != null && Under(o.transform.parent.gameObject, test));
         }
 
+        // The components of type T on active scene objects.
+        internal static IEnumerable<T> Active<T>()
+        {
+            return objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>());
+        }
+
         static List<MonoBehaviour> Live()
         {
-            return objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).Where(b => b.awoken).ToList();
+            return Active<MonoBehaviour>().Where(b => b.awoken).ToList();
         }
 
         // Awake for every component of an active scene object that has not had it yet.
@@ -366,7 +372,7 @@ namespace UnityEngine
         {
             hit = new RaycastHit();
             float best = float.MaxValue;
-            foreach (BoxCollider box in Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<BoxCollider>())) {
+            foreach (BoxCollider box in Engine.Active<BoxCollider>()) {
                 float enter = float.MinValue, exit = float.MaxValue;
                 for (int i = 0; i < 3; i++) {
                     float low = box.transform.position[i] - box.size[i] / 2, high = low + box.size[i];
