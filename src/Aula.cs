@@ -55,6 +55,7 @@ public class Aula : MonoBehaviour
 
     private AudioClip c;
     private AudioClip clip;
+    private Sprite receivedBoard;
     public AudioSource audioSource;
 
     private float[] samples;
@@ -241,6 +242,12 @@ public class Aula : MonoBehaviour
 
     public void UpdateBoard(byte[] bytes)
     {
+        // The board received before this one is released. The scene's own board is kept.
+        if (receivedBoard != null)
+        {
+            Destroy(receivedBoard.texture);
+            Destroy(receivedBoard);
+        }
         Texture2D tex = new Texture2D(1000, 750);
         // LoadImage replaces the texture size with the image's own size. The 1000x750 is only the
         // starting allocation.
@@ -248,6 +255,7 @@ public class Aula : MonoBehaviour
         Sprite board = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0, 0));
 
         imgBoard.GetComponent<Image>().sprite = board;
+        receivedBoard = board;
         // The drawing component is pointed at the new sprite and texture, so further strokes land
         // on the received image.
         UIDrawable.drawable.drawable_sprite = imgBoard.GetComponent<Image>().sprite;
@@ -278,8 +286,7 @@ public class Aula : MonoBehaviour
 
     public void uploadImage()
     {
-        // Slides are cleared before the dialog opens, so cancelling leaves the list empty.
-        emptySlides();
+        // Slides are cleared only once files are chosen, so cancelling keeps the list.
         var extensions = new[]
         {
             new ExtensionFilter("Image Files", "png", "jpg", "jpeg" ),
@@ -290,6 +297,7 @@ public class Aula : MonoBehaviour
         string[] filePaths = StandaloneFileBrowser.OpenFilePanel("Open File", "", extensions, true);
         if (filePaths.Length > 0 && filePaths[0] != "")
         {
+            emptySlides();
             for(int i = 0; i < (filePaths).Length; i++)
             {
                 Texture2D tex = new Texture2D(560,560);
@@ -342,6 +350,8 @@ public class Aula : MonoBehaviour
         Texture2D result = new Texture2D(targetX, targetY);
         result.ReadPixels(new Rect(0, 0, targetX, targetY), 0, 0);
         result.Apply();
+        RenderTexture.active = null;
+        rt.Release();
         return result;
     }
 
@@ -503,6 +513,8 @@ public class Aula : MonoBehaviour
     public void enableVoice()
     {
         timeVoice = 0f;
+        // The recording restarts at position 0.
+        lastSample = 0;
         voice = true;
         voiceOn.SetActive(true);
         voiceOff.SetActive(false);

@@ -127,6 +127,7 @@ public class Client {
             Debug.Log("error connecting to server");
             GameManager.instance.tasksList.Enqueue(() => MainSceneLoaded.instance.ShowTextError());
             Debug.Log(e.ToString());
+            ((Socket) ar.AsyncState).Close();
             reconnected = false;
             reconnecting = false;
             Receive();

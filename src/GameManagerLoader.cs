@@ -11,6 +11,7 @@ public class GameManagerLoader : MonoBehaviour
         if (gmObject == null) {
             fromLogin = false;
             gmObject = Instantiate(gameManager, new Vector3(0, 0, 0), Quaternion.identity);
+            gmObject.name = "GameManager";
         }
         GameManager gm = gmObject.GetComponent<GameManager>();
         gm.fromLogin = fromLogin;

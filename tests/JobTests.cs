@@ -323,6 +323,8 @@ public class JobTests : IDisposable
         hosts[0].Send("press upload", "");
         hosts[0].Show();
         Assert.Single(server.Lines("EMPTYSLIDE"));
+        hosts[0].Send("press next");
+        hosts[1].Until("image 186x560");
     }
 
     [Fact]

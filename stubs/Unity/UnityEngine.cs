@@ -46,7 +46,8 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float t = 0f)
         {
-            Engine.doomed.Add(Tuple.Create((GameObject)obj, Time.time + t));
+            // Textures and sprites hold nothing that the garbage collector doesn't free.
+            if (obj is GameObject) Engine.doomed.Add(Tuple.Create((GameObject)obj, Time.time + t));
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -401,7 +402,7 @@ namespace UnityEngine
     }
 
     // Real RGBA pixels, a row after another.
-    public class Texture
+    public class Texture : Object
     {
         public int width, height;
         public byte[] pixels;
@@ -433,6 +434,7 @@ namespace UnityEngine
     {
         public static RenderTexture active;
         public RenderTexture(int width, int height, int depth) { Fill(width, height, null); }
+        public void Release() { }
     }
 
     public static class Graphics
