@@ -10,7 +10,7 @@ public class Client {
     // Connection
     const int port = 3000;
     Socket client;
-    Socket tmp;
+    Socket newClient;
     public static Client instance;
     // Client data
     public int ID;
@@ -108,7 +108,7 @@ public class Client {
             Debug.Log("Connected!");
             if (reconnecting) {
                 SendChanging();
-                this.client = this.tmp;
+                this.client = this.newClient;
 
                 if (!back) {
                     GameManager.instance.tasksList.Enqueue(() => GameManager.instance.enterAula());
@@ -140,7 +140,7 @@ public class Client {
             Socket client = (Socket) ar.AsyncState;
 
             // Complete sending the data to the remote device.
-            int bytesSent = client.EndSend(ar);
+            client.EndSend(ar);
 
             // Signal that all bytes have been sent.
             sendDone.Set();
@@ -154,7 +154,7 @@ public class Client {
             Socket client = (Socket) ar.AsyncState;
 
             // Complete sending the data to the remote device.
-            int bytesSent = client.EndSend(ar);
+            client.EndSend(ar);
 
             // Signal that all bytes have been sent.
             sendDone.Set();
@@ -170,8 +170,8 @@ public class Client {
         // Package length: opCode + len + receiver + len(msg) + msg
         byte[] packet = new byte[4+1+4+4+data.Length];
 
-        // opCode message: 4-> opCode + len + receiver + len(msg)
-        packet[0] = 4;
+        // opCode message -> opCode + len + receiver + len(msg)
+        WriteOpCode(packet, (int)OpCodeSend.MESSAGE);
     
         // len of packet = opCode+len+num+len+msg -> opCode + len(packet) + packet
         writeInt(packet, 4+data.Length+4, 1);
@@ -267,8 +267,7 @@ public class Client {
 
     void handlePackage(byte[] buffer, int totalRead) {
         byte opCode = readByte(buffer, 0);
-        OpCodeReceive opCR = (OpCodeReceive)opCode;
-        switch (opCR) {
+        switch ((OpCodeReceive)opCode) {
         case OpCodeReceive.LOGIN:
             int correct = readByte(buffer, 1+4);
             role = readInt(buffer, 1+4+1);
@@ -362,10 +361,10 @@ public class Client {
         IPAddress ipAddress = IPAddress.Parse(this.newIp);
         IPEndPoint remoteEP = new IPEndPoint(ipAddress, this.newPort);
 
-        tmp = new Socket(ipAddress.AddressFamily,SocketType.Stream, ProtocolType.Tcp);
+        newClient = new Socket(ipAddress.AddressFamily,SocketType.Stream, ProtocolType.Tcp);
         Debug.Log("Trying to connect to a server...");
-        tmp.BeginConnect(remoteEP,
-            new AsyncCallback(ConnectCallback), tmp);
+        newClient.BeginConnect(remoteEP,
+            new AsyncCallback(ConnectCallback), newClient);
     }
 
     public void goBack() {
@@ -376,10 +375,10 @@ public class Client {
         IPAddress ipAddress = IPAddress.Parse(Environment.GetEnvironmentVariable("SERVER_IP") ?? "203.0.113.10");
         IPEndPoint remoteEP = new IPEndPoint(ipAddress,port);
 
-        tmp = new Socket(ipAddress.AddressFamily,SocketType.Stream, ProtocolType.Tcp);
+        newClient = new Socket(ipAddress.AddressFamily,SocketType.Stream, ProtocolType.Tcp);
         Debug.Log("Trying to connect to a server...");
-        tmp.BeginConnect(remoteEP,
-            new AsyncCallback(ConnectCallback), tmp);
+        newClient.BeginConnect(remoteEP,
+            new AsyncCallback(ConnectCallback), newClient);
     }
 
     public void WriteOpCode(byte[] packet, int i) {
@@ -476,7 +475,7 @@ public class Client {
         WriteOpCode(packet, (int)OpCodeSend.LEAVING);
         writeInt(packet,1, 1);
 
-        packet[1+4] = (byte)0;
+        packet[1+4] = 0;
 
         // Send the data through the socket.
         client.BeginSend(packet, 0, packet.Length, 0,
@@ -489,7 +488,7 @@ public class Client {
         WriteOpCode(packet, (int)OpCodeSend.LEAVING);
         writeInt(packet,1, 1);
 
-        packet[1+4] = (byte)0;
+        packet[1+4] = 0;
 
         client.BeginSend(packet, 0, packet.Length, 0, new AsyncCallback(SendCallbackChanging), client);
     }
@@ -590,15 +589,14 @@ public class Client {
         }
     }
 
-        void writeBytes(byte[] packet, byte[] data, int pos) {
+    void writeBytes(byte[] packet, byte[] data, int pos) {
         for (int i = 0; i < data.Length; i++) {
             packet[i+pos] = data[i];
         }
     }
 
     int readInt(byte[] buffer, int pos){
-        int num = 0;
-        num = (buffer[pos+0] & 0xFF);
+        int num = (buffer[pos+0] & 0xFF);
         num |= ((buffer[pos+1] & 0xFF) << 8);
         num |= ((buffer[pos+2] & 0xFF) << 16);
         num |= ((buffer[pos+3] & 0xFF) << 24);
@@ -606,8 +604,7 @@ public class Client {
     }
 
     float readFloat(byte[] buffer, int pos) {
-        Single num = Convert.ToSingle(BitConverter.ToSingle(buffer, pos));
-        return num;
+        return BitConverter.ToSingle(buffer, pos);
     }
 
     string readString(byte[] buffer, int pos) {
