@@ -3,7 +3,6 @@ using SFB;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -43,7 +42,6 @@ public class Aula : MonoBehaviour
     private float interval = 1f;
     private float timeBoard = 0f;
     private float timeVoice = 0f;
-    private float timeReproducing = 0f;
 
     public List<Texture2D> slides = new List<Texture2D>();
 
@@ -53,7 +51,7 @@ public class Aula : MonoBehaviour
     private int max = 240000;
     private bool reproducing = false;
 
-    private AudioClip c;
+    private AudioClip microphoneClip;
     private AudioClip clip;
     private Sprite receivedBoard;
     public AudioSource audioSource;
@@ -87,7 +85,7 @@ public class Aula : MonoBehaviour
             voiceOff.SetActive(true);
         }
 
-        MeshRenderer wall = (GameObject.Find("wall_invisible")).GetComponent<MeshRenderer>();
+        MeshRenderer wall = GameObject.Find("wall_invisible").GetComponent<MeshRenderer>();
         wall.enabled = false;
 
     }
@@ -252,14 +250,14 @@ public class Aula : MonoBehaviour
         // LoadImage replaces the texture size with the image's own size. The 1000x750 is only the
         // starting allocation.
         ImageConversion.LoadImage(tex, bytes);
-        Sprite board = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0, 0));
+        Sprite board = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.zero);
 
-        imgBoard.GetComponent<Image>().sprite = board;
+        imgBoard.sprite = board;
         receivedBoard = board;
         // The drawing component is pointed at the new sprite and texture, so further strokes land
         // on the received image.
-        UIDrawable.drawable.drawable_sprite = imgBoard.GetComponent<Image>().sprite;
-        UIDrawable.drawable.drawable_texture = imgBoard.GetComponent<Image>().sprite.texture;
+        UIDrawable.drawable.drawable_sprite = imgBoard.sprite;
+        UIDrawable.drawable.drawable_texture = imgBoard.sprite.texture;
 
         return;
     }
@@ -298,7 +296,7 @@ public class Aula : MonoBehaviour
         if (filePaths.Length > 0 && filePaths[0] != "")
         {
             emptySlides();
-            for(int i = 0; i < (filePaths).Length; i++)
+            for(int i = 0; i < filePaths.Length; i++)
             {
                 Texture2D tex = new Texture2D(560,560);
                 path = filePaths[i]; //extract path from filers
@@ -306,8 +304,7 @@ public class Aula : MonoBehaviour
                 // first path is used as is.
                 if(i != 0)
                 path = path.Remove(0, 1);
-                byte[] bytes;
-                bytes = File.ReadAllBytes(path);
+                byte[] bytes = File.ReadAllBytes(path);
                 ImageConversion.LoadImage(tex, bytes);
                 //resize
                 if (tex.height > tex.width)
@@ -324,7 +321,7 @@ public class Aula : MonoBehaviour
             // there is more than one slide.
             slideIndex = 0;
             Sprite slide = Sprite.Create(slides[slideIndex], new Rect(0, 0, slides[slideIndex].width, slides[slideIndex].height), Vector2.zero);
-            actualSlide.GetComponent<Image>().sprite = slide;
+            actualSlide.sprite = slide;
             nextBtn.SetActive(false);
             prevBtn.SetActive(false);
             if (slides.Count > 1)
@@ -374,7 +371,7 @@ public class Aula : MonoBehaviour
             }
 
             Sprite slide = Sprite.Create(slides[slideIndex], new Rect(0, 0, slides[slideIndex].width, slides[slideIndex].height), Vector2.zero);
-            actualSlide.GetComponent<Image>().sprite = slide;
+            actualSlide.sprite = slide;
 
 
         }
@@ -397,7 +394,7 @@ public class Aula : MonoBehaviour
             }
 
             Sprite slide = Sprite.Create(slides[slideIndex], new Rect(0, 0, slides[slideIndex].width, slides[slideIndex].height), Vector2.zero);
-            actualSlide.GetComponent<Image>().sprite = slide;
+            actualSlide.sprite = slide;
 
         }
         Client.instance.UpdateSlide(slideIndex);
@@ -427,7 +424,7 @@ public class Aula : MonoBehaviour
         // index must lie within slides or the lookup throws. The buttons are only switched on
         // here, never off.
         Sprite slide = Sprite.Create(slides[index], new Rect(0, 0, slides[index].width, slides[index].height), Vector2.zero);
-        actualSlide.GetComponent<Image>().sprite = slide;
+        actualSlide.sprite = slide;
         if (Client.instance.role != 2)
         {
             int n = slides.Count;
@@ -457,9 +454,9 @@ public class Aula : MonoBehaviour
 
         if (n_samples > 0)
         {
-            Debug.Log(c.channels);
-            samples = new float[(n_samples) * c.channels];
-            c.GetData(samples, lastSample);
+            Debug.Log(microphoneClip.channels);
+            samples = new float[n_samples * microphoneClip.channels];
+            microphoneClip.GetData(samples, lastSample);
         }
         lastSample = position;
 
@@ -500,8 +497,8 @@ public class Aula : MonoBehaviour
                 // not replayed. 30000 samples get 18000 zeros written at offset 30000.
                 if(samples.Length < Mathf.Ceil(48000 * interval))
                 {
-                    float[] p = new float[(int)Mathf.Ceil(48000 * interval) - samples.Length];
-                    clip.SetData(p, samples.Length);
+                    float[] silence = new float[(int)Mathf.Ceil(48000 * interval) - samples.Length];
+                    clip.SetData(silence, samples.Length);
                 }
 
                 audioSource.clip = clip;
@@ -521,7 +518,7 @@ public class Aula : MonoBehaviour
 
         // Looping 5-second recording at 48 kHz, which is 240000 samples, equal to max in
         // SendVoice.
-        c = Microphone.Start(null, true, 5, 48000);
+        microphoneClip = Microphone.Start(null, true, 5, 48000);
         // Blocks the main thread until the microphone reports a position.
         while (Microphone.GetPosition(null) < 0) { }
     }

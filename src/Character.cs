@@ -123,7 +123,7 @@ public class Character : MonoBehaviour
             {
                 if (hit.transform.name.StartsWith("wall") || hit.transform.name == "jalousie")
                 {
-                    MeshRenderer wall = (GameObject.Find("wall_invisible")).GetComponent<MeshRenderer>();
+                    MeshRenderer wall = GameObject.Find("wall_invisible").GetComponent<MeshRenderer>();
                     if(!wall.enabled)
                     {
                         wall.enabled = false;
