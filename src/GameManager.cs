@@ -12,7 +12,7 @@ public class GameManager : MonoBehaviour
     public ConcurrentQueue<System.Action> tasksList;
 
     public static GameManager instance;
-    public Client c;
+    public Client client;
 
     public bool fromLogin = true;
     public bool toAula = false;
@@ -27,8 +27,8 @@ public class GameManager : MonoBehaviour
     {
         tasksList = new ConcurrentQueue<System.Action>();
         dictPlayers = new Dictionary<int, Character>();
-        c = new Client();
-        c.StartClient();
+        client = new Client();
+        client.StartClient();
     }
 
     // Update is called once per frame
@@ -56,10 +56,10 @@ public class GameManager : MonoBehaviour
     }
 
     public void addPlayer(int id, Vector3 position, int prefab, string name) {
-        GameObject characterobj = null;
+        GameObject characterobj;
         if (toAula) {
             characterobj = Instantiate(prefabs[prefab], position,
-            Quaternion.Euler(new Vector3(0, 0, 0)));
+            Quaternion.identity);
             toAula = false;
         }
         else {
@@ -82,9 +82,7 @@ public class GameManager : MonoBehaviour
     }
 
     public void removePlayer(int id) {
-        Character character = dictPlayers[id];
-        GameObject characterobj = character.gameObject;
-        GameObject.Destroy(characterobj);
+        Destroy(dictPlayers[id].gameObject);
         dictPlayers.Remove(id);
     }
         

@@ -10,7 +10,7 @@ public class GameManagerLoader : MonoBehaviour
         bool fromLogin = true;
         if (gmObject == null) {
             fromLogin = false;
-            gmObject = Instantiate(gameManager, new Vector3(0, 0, 0), Quaternion.identity);
+            gmObject = Instantiate(gameManager, Vector3.zero, Quaternion.identity);
             gmObject.name = "GameManager";
         }
         GameManager gm = gmObject.GetComponent<GameManager>();

@@ -28,13 +28,7 @@ public class Login : MonoBehaviour {
     }
 
     public void LogIn() {
-        string name = "";
-        string password = "";
-        
-        name = InputName.text;
-        password = InputPasword.text;
-
-        Client.instance.SendLogin(name, password);
+        Client.instance.SendLogin(InputName.text, InputPasword.text);
     }
 
     public void logChecked(int correct) {
