@@ -1,4 +1,4 @@
-// The jobs of DESIGN.md, each run through the servers stand-in and host example processes.
+// What a person does in the classroom client, each run through the servers stand-in and host example processes.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -73,7 +73,7 @@ public class Running
     }
 }
 
-public class JobTests : IDisposable
+public class ClassroomTests : IDisposable
 {
     List<Running> started = new List<Running>();
 
@@ -130,14 +130,14 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job1_StartWithoutServerShowsConnectionError()
+    public void StartWithoutServerShowsConnectionError()
     {
         string screen = Start("Host.exe").Until("errorCon");
         Assert.DoesNotContain("defaultCon", screen);
     }
 
     [Fact]
-    public void Job2_WrongPasswordClearsFieldsAndRightOneChoosesCharacter()
+    public void WrongPasswordClearsFieldsAndRightOneChoosesCharacter()
     {
         Server();
         Running host = Start("Host.exe");
@@ -151,7 +151,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job3_AvatarsWrapBothWaysAndSelectOpensMainScene()
+    public void AvatarsWrapBothWaysAndSelectOpensMainScene()
     {
         Server();
         Running host = Start("Host.exe");
@@ -167,7 +167,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job4_OthersAppearAndLeave()
+    public void OthersAppearAndLeave()
     {
         Server();
         Running alice = LogIn("alice", "secret1"), bob = LogIn("bob", "secret2", 1);
@@ -183,7 +183,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job5_WalkHidesOneWallAndClicksThroughIt()
+    public void WalkHidesOneWallAndClicksThroughIt()
     {
         Server();
         Running alice = LogIn("alice", "secret1"), bob = LogIn("bob", "secret2");
@@ -199,7 +199,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job6_DoorMovesToClassroomAndOthersSeeItLeave()
+    public void DoorMovesToClassroomAndOthersSeeItLeave()
     {
         Server();
         Running alice = LogIn("alice", "secret1"), bob = LogIn("bob", "secret2");
@@ -212,7 +212,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job6_UnreachableClassroomShowsFloatingErrorAndStays()
+    public void UnreachableClassroomShowsFloatingErrorAndStays()
     {
         Running server = Server("--main-only");
         Running alice = LogIn("alice", "secret1");
@@ -229,7 +229,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job7_ExitAndBooleDoorLeadBackToHall()
+    public void ExitAndBooleDoorLeadBackToHall()
     {
         Server();
         Running alice = LogIn("alice", "secret1"), bob = LogIn("bob", "secret2");
@@ -248,7 +248,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job8_BoardOpensWithKeptBoardAndCloses()
+    public void BoardOpensWithKeptBoardAndCloses()
     {
         Server();
         Running[] hosts = Classroom();
@@ -265,7 +265,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job9_ChatReachesEveryoneWithBoardOpenAndEmptyIsNotSent()
+    public void ChatReachesEveryoneWithBoardOpenAndEmptyIsNotSent()
     {
         Running server = Server();
         Running[] hosts = Classroom();
@@ -278,7 +278,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job10_TeacherDrawsForAllAndStudentSendsNothing()
+    public void TeacherDrawsForAllAndStudentSendsNothing()
     {
         Running server = Server();
         Running[] hosts = Classroom();
@@ -301,7 +301,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job11_SlidesKeepTheirShapeAndTheStudentFollows()
+    public void SlidesKeepTheirShapeAndTheStudentFollows()
     {
         Running server = Server();
         Running[] hosts = Classroom();
@@ -328,7 +328,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job12_VoicePlaysEveryChunkInTurnThenStops()
+    public void VoicePlaysEveryChunkInTurnThenStops()
     {
         Running server = Server();
         Running[] hosts = Classroom();
@@ -343,7 +343,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job13_QuitTellsTheServerAndOthersSeeItLeave()
+    public void QuitTellsTheServerAndOthersSeeItLeave()
     {
         Running server = Server();
         Running alice = LogIn("alice", "secret1"), bob = LogIn("bob", "secret2");
